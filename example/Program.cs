@@ -41,8 +41,8 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine("The interaction did not start");
                 break;
             }
-            float held = 0f;
-            for (int step = 1; held < float.Parse(words[4], CultureInfo.InvariantCulture); step++)
+            float seconds = float.Parse(words[4], CultureInfo.InvariantCulture), held = 0f;
+            for (int step = 1; held < seconds; step++)
             {
                 held = step * 0.05f;
                 if (!generator.OnBlockInteractStep(held, host.World, player, selection))
@@ -60,11 +60,12 @@ while ((line = Console.ReadLine()) != null)
             break;
 
         case "show":
+            int y = Number(1), x1 = Number(2), x2 = Number(4);
             for (int z = Number(3); z <= Number(5); z++)
             {
-                var row = Enumerable.Range(Number(2), Number(4) - Number(2) + 1).Select(x =>
+                var row = Enumerable.Range(x1, x2 - x1 + 1).Select(x =>
                 {
-                    int id = host.World.GetBlockId(new BlockPos(x, Number(1), z));
+                    int id = host.World.GetBlockId(new BlockPos(x, y, z));
                     return id == 0 ? '.' : host.World.Blocks[id - 1].Code.Path.Split('-')[^1][0];
                 });
                 Console.WriteLine(string.Concat(row));

@@ -21,9 +21,11 @@ public class GeneratorTests
     private static readonly (int X, int Y, int Z)[] Sides =
         [(1, 0, 0), (-1, 0, 0), (0, 1, 0), (0, -1, 0), (0, 0, 1), (0, 0, -1)];
 
+    private static readonly string Root = FindRoot();
+
     private readonly ServerHost host = new();
 
-    private static string Root()
+    private static string FindRoot()
     {
         string folder = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(folder, "ProjectLGen.slnx")))
@@ -33,9 +35,9 @@ public class GeneratorTests
 
     private Block Load(bool withRocks = true)
     {
-        host.LoadMod(Path.Combine(Root(), "src"), new ProjectL_GenModSystem());
+        host.LoadMod(Path.Combine(Root, "src"), new ProjectL_GenModSystem());
         if (withRocks)
-            host.LoadMod(Path.Combine(Root(), "stubs", "lblocks"));
+            host.LoadMod(Path.Combine(Root, "stubs", "lblocks"));
         return host.World.GetBlock(new AssetLocation("projectlgen:generator"));
     }
 
