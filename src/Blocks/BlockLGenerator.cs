@@ -152,16 +152,16 @@ public class BlockLGenerator : Block
     /// </summary>
     private int Index(BlockPos pos)
     {
-        int x = (pos.X - origin.X) / 6;
-        int y = (pos.Y - origin.Y) / 6;
-        int z = (pos.Z - origin.Z) / 6;
+        int x = (pos.X - origin.X) / CellSize;
+        int y = (pos.Y - origin.Y) / CellSize;
+        int z = (pos.Z - origin.Z) / CellSize;
 
-        if (x < 0 || x >= 100 || y < 0 || y >= 42 || z < 0 || z >= 100)
+        if (x < 0 || x >= Width || y < 0 || y >= Height || z < 0 || z >= Length)
         {
             return -1;
         }
 
-        return x + 100 * (z + 100 * y);
+        return x + Width * (z + Length * y);
     }
 
     /// <summary>
@@ -170,16 +170,16 @@ public class BlockLGenerator : Block
     /// </summary>
     private BlockPos Position(int index)
     {
-        int x = index % 100;
-        int yz = index / 100;
+        int x = index % Width;
+        int yz = index / Width;
 
-        int z = yz % 100;
-        int y = yz / 100;
+        int z = yz % Length;
+        int y = yz / Length;
 
         return new BlockPos(
-            origin.X + x * 6,
-            origin.Y + y * 6,
-            origin.Z + z * 6
+            origin.X + x * CellSize,
+            origin.Y + y * CellSize,
+            origin.Z + z * CellSize
         );
     }
 
@@ -194,11 +194,11 @@ public class BlockLGenerator : Block
     /// </summary>
     private int MoveIndex(int index, SIDE side)
     {
-        int x = index % 100;
-        int yz = index / 100;
+        int x = index % Width;
+        int yz = index / Width;
 
-        int z = yz % 100;
-        int y = yz / 100;
+        int z = yz % Length;
+        int y = yz / Length;
 
         switch (side)
         {
@@ -222,14 +222,14 @@ public class BlockLGenerator : Block
                 break;
         }
 
-        if (x < 0 || x >= 100 ||
-            y < 0 || y >= 42 ||
-            z < 0 || z >= 100)
+        if (x < 0 || x >= Width ||
+            y < 0 || y >= Height ||
+            z < 0 || z >= Length)
         {
             return -1;
         }
 
-        return x + 100 * (z + 100 * y);
+        return x + Width * (z + Length * y);
     }
 
     /// <summary>
@@ -305,13 +305,13 @@ public class BlockLGenerator : Block
     /// </summary>
     private SIDE DirectionBetween(int from, int to)
     {
-        int ax = from % 100;
-        int az = (from / 100) / 100;
-        int ay = (from / 100) % 100;
+        int ax = from % Width;
+        int az = (from / Width) / Length;
+        int ay = (from / Width) % Length;
 
-        int bx = to % 100;
-        int bz = (to / 100) / 100;
-        int by = (to / 100) % 100;
+        int bx = to % Width;
+        int bz = (to / Width) / Length;
+        int by = (to / Width) % Length;
 
         if (bz > az) return SIDE.UP;
         if (bz < az) return SIDE.DOWN;
