@@ -306,18 +306,18 @@ public class BlockLGenerator : Block
     private SIDE DirectionBetween(int from, int to)
     {
         int ax = from % Width;
-        int az = (from / Width) / Length;
-        int ay = (from / Width) % Length;
+        int ay = (from / Width) / Length;
+        int az = (from / Width) % Length;
 
         int bx = to % Width;
-        int bz = (to / Width) / Length;
-        int by = (to / Width) % Length;
+        int by = (to / Width) / Length;
+        int bz = (to / Width) % Length;
 
-        if (bz > az) return SIDE.UP;
-        if (bz < az) return SIDE.DOWN;
+        if (by > ay) return SIDE.UP;
+        if (by < ay) return SIDE.DOWN;
 
-        if (by > ay) return SIDE.SOUTH;
-        if (by < ay) return SIDE.NORTH;
+        if (bz > az) return SIDE.SOUTH;
+        if (bz < az) return SIDE.NORTH;
 
         if (bx > ax) return SIDE.EAST;
 
