@@ -60,8 +60,8 @@ while ((line = Console.ReadLine()) != null)
             break;
 
         case "show":
-            int y = Number(1), x1 = Number(2), x2 = Number(4);
-            for (int z = Number(3); z <= Number(5); z++)
+            int y = Number(1), x1 = Number(2), x2 = Number(4), z2 = Number(5);
+            for (int z = Number(3); z <= z2; z++)
             {
                 var row = Enumerable.Range(x1, x2 - x1 + 1).Select(x =>
                 {
